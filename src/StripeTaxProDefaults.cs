@@ -64,6 +64,75 @@ public class StripeTaxProDefaults
     /// </summary>
     public static decimal TaxRateProbeAmount => 100M;
 
+    /// <summary>
+    /// Gets the address of the licence server
+    /// </summary>
+    public static string LicenseServerUrl => $"{AppInfo.Url}/api/license/";
+
+    /// <summary>
+    /// Gets the prefix of the secret keys in test mode
+    /// </summary>
+    public static string SecretTestPrefix => "sk_test";
+
+    /// <summary>
+    /// Gets the prefix of the Stripe tax code identifiers
+    /// </summary>
+    public static string TaxCodePrefix => "txcd_";
+
+    /// <summary>
+    /// Gets the reference of the payment method additional fee line
+    /// </summary>
+    public static string ReferencePaymentFee => "payment_fee";
+
+    /// <summary>
+    /// Gets the calculation field to expand to get the line items
+    /// </summary>
+    public static string ExpandLineItems => "line_items";
+
+    #endregion
+
+    #region Stripe endpoints
+
+    public static string CalculationsUrl => "https://api.stripe.com/v1/tax/calculations";
+
+    public static string TransactionsUrl => "https://api.stripe.com/v1/tax/transactions/create_from_calculation";
+
+    public static string ReversalsUrl => "https://api.stripe.com/v1/tax/transactions/create_reversal";
+
+    public static string SettingsUrl => "https://api.stripe.com/v1/tax/settings";
+
+    #endregion
+
+    #region Metadata
+
+    public static string MetadataOrderId => "order_id";
+
+    public static string MetadataOrderGuid => "order_guid";
+
+    public static string MetadataStoreId => "store_id";
+
+    public static string MetadataCustomerId => "customer_id";
+
+    public static string MetadataProductId => "product_id";
+
+    public static string MetadataSku => "sku";
+
+    public static string MetadataProductName => "product_name";
+
+    public static string MetadataPaymentMethod => "payment_method";
+
+    #endregion
+
+    #region Reversal reasons
+
+    public const string ReasonRefund = "Refund";
+
+    public const string ReasonVoid = "Void";
+
+    public const string ReasonOrderCancelled = "Customer cancelled";
+
+    public const string ReasonOrderDeleted = "Deleted order";
+
     #endregion
 
     #region Setup
@@ -77,6 +146,11 @@ public class StripeTaxProDefaults
     /// Gets a name of the tax categories route
     /// </summary>
     public static string TaxCategoriesRouteName => "Admin.Catalog.TaxCategories";
+
+    /// <summary>
+    /// Gets the path of the tax categories view
+    /// </summary>
+    public static string TaxCategoriesView => "~/Plugins/Tax.StripeTax/Views/TaxCategories.cshtml";
 
     #endregion
 
@@ -107,13 +181,13 @@ public class StripeTaxProDefaults
     #region Caching
 
     /// <summary>
-    /// Gets a key to store the tax rate in cache (0 - address hash code; 1 - tax code)
+    /// Gets a key to store the tax rate in cache
     /// </summary>
     /// <remarks>
-    /// {0} : address hash code
-    /// {1} : tax code
+    /// {0} : customer id; {1} : tax category id; {2} : reserved; {3} : address line; {4} : city;
+    /// {5} : state/province id; {6} : country id; {7} : postal code
     /// </remarks>
-    public static CacheKey TaxRateCacheKey => new($"{SystemName}.TaxRateCacheKey.{{0}}-{{1}}");
+    public static CacheKey TaxRateCacheKey => new($"{SystemName}.TaxRateCacheKey.{{0}}-{{1}}-{{2}}-{{3}}-{{4}}-{{5}}-{{6}}-{{7}}");
 
     /// <summary>
     /// Gets a key to store the tax rate prefix in cache per customer (0 - customer id)
@@ -124,29 +198,23 @@ public class StripeTaxProDefaults
     public static string TaxRateCacheKeyByCustomerPrefix => $"{SystemName}.TaxRateCacheKeyByCustomer.{{0}}";
 
     /// <summary>
-    /// Gets a key to store the tax rate prefix in cache (0 - address hash code; 1 - tax code)
+    /// Gets a key prefix to clear every cached tax rate
     /// </summary>
-    /// <remarks>
-    /// {0} : address hash code
-    /// {1} : tax code
-    /// </remarks>
-    public static string TaxRateCacheKeyPrefix => $"{SystemName}.TaxRateCacheKey.{{0}}-{{1}}";
+    public static string TaxRateCacheKeyPrefix => $"{SystemName}.TaxRateCacheKey.";
 
     /// <summary>
-    /// Gets a key to store the tax totals in cache (0 - transaction amount hash code)
+    /// Gets a key to store the tax totals in cache (0 - customer id; 1 - request hash code)
     /// </summary>
     /// <remarks>
-    /// {0} : transaction amount hash code
+    /// {0} : customer id
+    /// {1} : request hash code
     /// </remarks>
-    public static CacheKey TaxTotalCacheKey => new($"{SystemName}.TaxTotalCacheKey.{{0}}");
+    public static CacheKey TaxTotalCacheKey => new($"{SystemName}.TaxTotalCacheKey.{{0}}-{{1}}");
 
     /// <summary>
-    /// Gets a key to store the tax totals prefix in cache
+    /// Gets a key prefix to clear every cached tax total
     /// </summary>
-    /// <remarks>
-    /// {0} : transaction amount hash code
-    /// </remarks>
-    public static string TaxTotalCacheKeyPrefix => $"{SystemName}.TaxTotalCacheKey.{{0}}";
+    public static string TaxTotalCacheKeyPrefix => $"{SystemName}.TaxTotalCacheKey.";
 
     /// <summary>
     /// Gets a key to store tax codes in cache (0 - request hash code)
@@ -157,12 +225,9 @@ public class StripeTaxProDefaults
     public static CacheKey TaxCodesCacheKey => new($"{SystemName}.TaxCodesCacheKey.{{0}}");
 
     /// <summary>
-    /// Gets a key to store tax codes prefix in cache
+    /// Gets a key prefix to clear the cached tax codes
     /// </summary>
-    /// <remarks>
-    /// {0} : request hash code
-    /// </remarks>
-    public static string TaxCodesCacheKeyPrefix => $"{SystemName}.TaxCodesCacheKey.{{0}}";
+    public static string TaxCodesCacheKeyPrefix => $"{SystemName}.TaxCodesCacheKey.";
 
     /// <summary>
     /// Gets a duration in minutes to store the tax codes in cache

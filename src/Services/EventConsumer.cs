@@ -65,7 +65,7 @@ namespace MelveVo.Plugin.Tax.StripeTax.Services
         protected async Task ReverseAsync(Order order, string reason)
         {
             (Transaction reversalTransaction, string error) = await _stripeTaxManager.ReverseOrderTaxTransactionAsync(order,
-                reason: reason);
+                null, reason: reason);
             await LogMessageAsync($"Creating a transaction reversal {reason} for OrderID:{order.Id} Order#:{order.CustomOrderNumber} Stripe Tx Reversal:[{reversalTransaction?.Id}] {error}");
         }
 

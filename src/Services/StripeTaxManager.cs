@@ -134,7 +134,7 @@ public class StripeTaxManager
         {
             if (_client == null)
             {
-                var (name, version, url) = StripeTaxProDefaults.AppInfo;
+                var (name, url, version) = StripeTaxProDefaults.AppInfo;
                 var httpClient = new SystemNetHttpClient(_httpClientFactory.CreateClient(StripeTaxProDefaults.HttpClientName), 2,
                     new AppInfo { Name = name, Version = version, Url = url }, false);
                 _client = new StripeClient(_stripeTaxSettings.SecretKey, httpClient: httpClient);
