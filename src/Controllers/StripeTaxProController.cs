@@ -11,6 +11,7 @@ using Nop.Core.Domain.Common;
 using Nop.Services;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
+using Nop.Services.Customers;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Security;
@@ -48,6 +49,8 @@ public class StripeTaxProController : BaseAdminController
     protected readonly ITaxPluginManager _taxPluginManager;
     protected readonly IWorkContext _workContext;
     protected readonly TestDataPlugin _vsn;
+    protected readonly TaxTransactionLogService _taxTransactionLogService;
+    protected readonly ICustomerService _customerService;
 
     #endregion
 
@@ -65,7 +68,9 @@ public class StripeTaxProController : BaseAdminController
         IStaticCacheManager staticCacheManager,
         ITaxPluginManager taxPluginManager,
         IWorkContext workContext,
-        TestDataPlugin vsn)
+        TestDataPlugin vsn,
+        TaxTransactionLogService taxTransactionLogService,
+        ICustomerService customerService)
     {
         _stripeTaxManager = stripeTaxManager;
         _stripeTaxSettings = stripeTaxSettings;
@@ -80,6 +85,8 @@ public class StripeTaxProController : BaseAdminController
         _taxPluginManager = taxPluginManager;
         _workContext = workContext;
         _vsn = vsn;
+        _taxTransactionLogService = taxTransactionLogService;
+        _customerService = customerService;
     }
 
     #endregion
@@ -458,6 +465,34 @@ public class StripeTaxProController : BaseAdminController
         });
     }
 
+    [HttpPost]
+    public async Task<IActionResult> LogList(TaxTransactionLogSearchModel searchModel)
+    {
+        if (!await _permissionService.AuthorizeAsync(StandardPermissionProvider.ManageTaxSettings))
+            return await AccessDeniedDataTablesJson();
+
+        var logs = await _taxTransactionLogService.GetTaxTransactionLogsAsync(searchModel.RequestTypeId,
+            searchModel.CreatedFrom, searchModel.CreatedTo?.AddDays(1), searchModel.Page - 1, searchModel.PageSize);
+        var model = await new TaxTransactionLogListModel().PrepareToGridAsync(searchModel, logs, () =>
+        {
+            return logs.SelectAwait(async log => new TaxTransactionLogModel
+            {
+                Id = log.Id,
+                RequestTypeId = log.RequestTypeId,
+                RequestType = await _localizationService.GetLocalizedEnumAsync((TaxRequestType)log.RequestTypeId),
+                StatusCode = log.StatusCode,
+                Url = log.Url,
+                RequestMessage = log.RequestMessage,
+                ResponseMessage = log.ResponseMessage,
+                CustomerId = log.CustomerId,
+                CustomerEmail = (await _customerService.GetCustomerByIdAsync(log.CustomerId ?? 0))?.Email,
+                CreatedDate = log.CreatedDateUtc
+            });
+        });
+
+        return Json(model);
+    }
+
     public async Task<IActionResult> ClearLogFile()
     {
         if (!await _permissionService.AuthorizeAsync(StandardPermissionProvider.ManageTaxSettings))
@@ -477,7 +512,7 @@ public class StripeTaxProController : BaseAdminController
         if (fileContent is not null)
             return File(fileContent, MimeTypes.TextPlain, _zendatraLogger.GetFileName());
 
-        return RedirectToAction("List");
+        return RedirectToAction("Configure");
     }
 
     public async Task<IActionResult> ExtendTrial()
@@ -500,7 +535,7 @@ public class StripeTaxProController : BaseAdminController
                     "A request has been sent to Versioned Studio to operate the demo in test mode");
             }
 
-        return RedirectToAction("List");
+        return RedirectToAction("Configure");
     }
 
     #endregion

@@ -233,7 +233,7 @@ namespace Nop.Services.Plugins
             var plugins = new List<T>();
             foreach (var descriptor in Descriptors.Where(d => typeof(T).IsAssignableFrom(d.PluginType)))
             {
-                if (installedOnly && await GetInstalledVersionAsync(descriptor) == null)
+                if (installedOnly && string.IsNullOrEmpty(await GetInstalledVersionAsync(descriptor)))
                     continue;
                 var plugin = (T)serviceProvider.GetRequiredService(descriptor.PluginType);
                 plugin.PluginDescriptor = descriptor;
