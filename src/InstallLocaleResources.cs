@@ -122,7 +122,14 @@ namespace MelveVo.Plugin.Tax.StripeTax
             ["Plugins.Tax.StripeTax.TaxCategories.TaxCode"] = "Stripe tax code",
             ["Plugins.Tax.StripeTax.TaxCategories.TaxCodeName"] = "Tax code name",
             ["Plugins.Tax.StripeTax.TaxCategories.TaxCodeDescription"] = "Tax code description",
-            ["Plugins.Tax.StripeTax.TaxCategories.Add"] = "Add tax category"
+            ["Plugins.Tax.StripeTax.TaxCategories.Add"] = "Add tax category",
+            ["Plugins.Tax.StripeTax.Save"] = "Save",
+            ["Plugins.Tax.StripeTax.Delete"] = "Delete",
+            ["Plugins.Tax.StripeTax.TestTax.Country"] = "Country",
+            ["Plugins.Tax.StripeTax.TestTax.StateProvince"] = "State / province",
+            ["Plugins.Tax.StripeTax.TestTax.City"] = "City",
+            ["Plugins.Tax.StripeTax.TestTax.Address1"] = "Address",
+            ["Plugins.Tax.StripeTax.TestTax.ZipPostalCode"] = "Zip / postal code"
         };
 
         #endregion

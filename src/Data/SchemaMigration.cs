@@ -1,6 +1,7 @@
 using FluentMigrator;
 using MelveVo.Plugin.Tax.StripeTax.Domain;
 using Nop.Data.Extensions;
+using Nop.Data.Mapping;
 using Nop.Data.Migrations;
 
 namespace MelveVo.Plugin.Tax.StripeTax.Data;
@@ -28,10 +29,11 @@ public class SchemaMigration : Migration
 
     private void Cleanup()
     {
-        var logTable = Schema.Table(nameof(TaxTransactionLog));
+        var logTableName = NameCompatibilityManager.GetTableName(typeof(TaxTransactionLog));
+        var logTable = Schema.Table(logTableName);
 
         if (logTable.Column(nameof(TaxTransactionLog.CreatedOn)).Exists())
-            Delete.Table(nameof(TaxTransactionLog));
+            Delete.Table(logTableName);
     }
 
     #endregion

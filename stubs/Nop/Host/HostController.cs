@@ -37,7 +37,7 @@ public class HostController(ICustomerService customerService, IEventPublisher ev
         "<li><a href=\"/Admin/Menu\">Admin menu</a></li><li><a href=\"/Admin/StripeTax/Configure\">Stripe tax configuration</a></li>" +
         "<li><a href=\"/Admin/Tax/Categories\">Tax categories</a></li><li><a href=\"/Admin/SystemWarnings\">System warnings</a></li>" +
         "<li><a href=\"/Admin/Plugins\">Plugins</a></li><li>/Host/TaxRate?productId=&amp;customerId=, /Host/TaxTotal?customerId=, " +
-        "POST /Host/PlaceOrder?customerId=, /Host/Refund?orderId=&amp;amount=, /Host/Void, /Host/Cancel, /Host/Delete?orderId=</li></ul>", "text/html");
+        "POST /Host/PlaceOrder?customerId=, /Host/Order?orderId=, POST /Host/Refund?orderId=&amp;amount=, /Host/Void, /Host/Cancel, /Host/Delete?orderId=</li></ul>", "text/html");
 
     [HttpGet("/Host/TaxRate")]
     public async Task<IActionResult> TaxRate(int productId, int customerId)
@@ -115,6 +115,10 @@ public class HostController(ICustomerService customerService, IEventPublisher ev
         await eventPublisher.PublishAsync(new OrderPlacedEvent(order));
         return await OrderResultAsync(order);
     }
+
+    [HttpGet("/Host/Order")]
+    public async Task<IActionResult> Order(int orderId) =>
+        await orderService.GetOrderByIdAsync(orderId) is { } order ? await OrderResultAsync(order) : NotFound();
 
     [HttpPost("/Host/Refund")]
     public Task<IActionResult> Refund(int orderId, decimal amount) => OrderEventAsync(orderId, order =>

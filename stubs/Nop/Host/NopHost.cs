@@ -99,7 +99,6 @@ public static class NopHost
         }));
 
         //the plugins' classes, and the settings classes of the host and the plugins
-        PluginService.Descriptors.Add(new PluginDescriptor { SystemName = FixedRateTaxProvider.SystemName, FriendlyName = "Fixed rate", Group = "Tax providers", Version = "1.00", PluginType = typeof(FixedRateTaxProvider) });
         services.AddScoped<FixedRateTaxProvider>();
         foreach (var type in pluginAssemblies.Append(typeof(NopHost).Assembly).SelectMany(assembly => assembly.GetTypes()).Where(type => type.IsClass && !type.IsAbstract))
         {
@@ -172,15 +171,16 @@ public static class NopHost
     private static List<Assembly> LoadPlugins()
     {
         var assemblies = new List<Assembly>();
-        PluginService.Descriptors.Clear();
+        var descriptors = new List<PluginDescriptor> { new() { SystemName = FixedRateTaxProvider.SystemName, FriendlyName = "Fixed rate", Group = "Tax providers", Version = "1.00", PluginType = typeof(FixedRateTaxProvider) } };
         foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Plugins"), "plugin.json", SearchOption.AllDirectories))
         {
             var descriptor = JsonSerializer.Deserialize<PluginDescriptor>(File.ReadAllText(file));
             var assembly = Assembly.Load(Path.GetFileNameWithoutExtension(descriptor.FileName));
             descriptor.PluginType = assembly.GetTypes().First(type => typeof(IPlugin).IsAssignableFrom(type) && !type.IsAbstract);
-            PluginService.Descriptors.Add(descriptor);
+            descriptors.Add(descriptor);
             assemblies.Add(assembly);
         }
+        PluginService.Descriptors = descriptors;
         return assemblies;
     }
 

@@ -224,7 +224,7 @@ namespace Nop.Services.Plugins
     /// </summary>
     public class PluginService(IServiceProvider serviceProvider, ISettingService settingService) : IPluginService
     {
-        public static List<PluginDescriptor> Descriptors { get; } = [];
+        public static List<PluginDescriptor> Descriptors { get; set; } = [];
 
         protected static string Key(PluginDescriptor descriptor) => $"plugins.installed.{descriptor.SystemName}";
 
