@@ -199,8 +199,13 @@ public static class NopHost
 
             using var scope = serviceProvider.CreateScope();
             EngineContext.Current.Scope.Value = scope.ServiceProvider;
-            if (isNew && firstStart != null)
-                await firstStart(scope.ServiceProvider);
+            if (isNew)
+            {
+                //the host's own resources
+                await scope.ServiceProvider.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { ["Common.Select"] = "Select" });
+                if (firstStart != null)
+                    await firstStart(scope.ServiceProvider);
+            }
             var pluginService = scope.ServiceProvider.GetRequiredService<IPluginService>();
             foreach (var plugin in await pluginService.GetPluginsAsync<IPlugin>())
             {
