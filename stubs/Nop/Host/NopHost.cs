@@ -6,6 +6,8 @@ using System.Text.Json;
 using FluentMigrator;
 using FluentValidation;
 using FluentValidation.AspNetCore;
+using LinqToDB;
+using LinqToDB.Async;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
@@ -248,12 +250,12 @@ public class WorkContext(IRepository<Customer> customerRepository, IRepository<C
 {
     private Customer _customer;
 
-    public async Task<Customer> GetCurrentCustomerAsync() => _customer ??= (
+    public async Task<Customer> GetCurrentCustomerAsync() => _customer ??= await (
         from customer in customerRepository.Table
         join mapping in mappingRepository.Table on customer.Id equals mapping.CustomerId
         join role in roleRepository.Table on mapping.CustomerRoleId equals role.Id
         where role.SystemName == NopCustomerDefaults.AdministratorsRoleName
-        select customer).FirstOrDefault();
+        select customer).FirstOrDefaultAsync();
 }
 
 /// <summary>
