@@ -234,6 +234,7 @@ namespace Nop.Services.Localization
         public async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null)
         {
             var all = await GetAllAsync();
+            var changed = false;
             foreach (var (name, value) in resources)
             {
                 if (!all.TryGetValue(name, out var resource))
@@ -243,8 +244,13 @@ namespace Nop.Services.Localization
                     resource.ResourceValue = value;
                     await repository.UpdateAsync(resource);
                 }
+                else
+                    continue;
+                changed = true;
             }
-            await cacheManager.RemoveAsync(AllKey);
+            //the plugin updates its resources on every view of its page: reload them only when one changed
+            if (changed)
+                await cacheManager.RemoveAsync(AllKey);
         }
 
         public async Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null)
