@@ -49,7 +49,7 @@ public class StoreTests(StoreFactory factory) : IClassFixture<StoreFactory>
         var page = await factory.CreateClient().GetFromJsonAsync<JsonElement>($"/Host/TaxRate?productId=1&customerId={Sam}");
         Assert.Contains(LicenceMessage, page.GetProperty("errors")[0].GetString());
 
-        var (samRate, lenaRate) = await factory.RunAsync(async services =>
+        var (samRate, lenaRate, guestRate) = await factory.RunAsync(async services =>
         {
             var manager = services.GetRequiredService<StripeTaxManager>();
             var product = await services.GetRequiredService<IRepository<Product>>().GetByIdAsync(1);
@@ -61,10 +61,12 @@ public class StoreTests(StoreFactory factory) : IClassFixture<StoreFactory>
                 Assert.Null(error);
                 return rate;
             }
-            return (await rateAsync(Sam), await rateAsync(Lena));
+            return (await rateAsync(Sam), await rateAsync(Lena), await rateAsync(Guest));
         });
         Assert.Equal(10.25m, samRate);
         Assert.Equal(19m, lenaRate);
+        //no address entered and no regions set: nothing to calculate
+        Assert.Equal(0m, guestRate);
     }
 
     [Fact]

@@ -1096,8 +1096,8 @@ public class StripeTaxManager
     /// </returns>
     public async Task<(decimal TaxRate, string ErrorMessage)> GetTaxRateAsync(TaxRateRequest taxRateRequest, TaxTotalContext context)
     {
-        //the customer's address is not allowed for tax, don't calculate anything
-        if (!await IsAddressAllowedAsync(context.TaxAddress))
+        //the customer's address is missing or not allowed for tax, don't calculate anything
+        if (context.TaxAddress == null || !await IsAddressAllowedAsync(context.TaxAddress))
             return (decimal.Zero, null);
 
         var address = context.TaxAddress;
