@@ -141,17 +141,17 @@ namespace MelveVo.Plugin.Tax.StripeTax
 
         protected static TaxTotalResult ToTaxTotalResult(StripeTaxTotal taxTotal)
         {
-            var taxTotaltResult = new TaxTotalResult { TaxTotal = taxTotal.TaxTotal };
+            var taxTotalResult = new TaxTotalResult { TaxTotal = taxTotal.TaxTotal };
 
             foreach (var (taxRate, taxAmount) in taxTotal.TaxRates)
             {
-                if (taxTotaltResult.TaxRates.ContainsKey(taxRate))
-                    taxTotaltResult.TaxRates[taxRate] += taxAmount;
+                if (taxTotalResult.TaxRates.ContainsKey(taxRate))
+                    taxTotalResult.TaxRates[taxRate] += taxAmount;
                 else
-                    taxTotaltResult.TaxRates.Add(taxRate, taxAmount);
+                    taxTotalResult.TaxRates.Add(taxRate, taxAmount);
             }
 
-            return taxTotaltResult;
+            return taxTotalResult;
         }
 
         #endregion
@@ -213,11 +213,11 @@ namespace MelveVo.Plugin.Tax.StripeTax
             if (taxTotalRequest?.Customer is null)
                 return new TaxTotalResult { Errors = new List<string> { "Valid customer information is required" } };
 
-            var logKey = $"{taxTotalRequest.StoreId}-{taxTotalRequest.Customer.Id}-{taxTotalRequest.UsePaymentMethodAdditionalFee}";
+            var currentPageKey = $"{taxTotalRequest.StoreId}-{taxTotalRequest.Customer.Id}-{taxTotalRequest.UsePaymentMethodAdditionalFee}";
 
             // Check if we have a valid calculation from this page request
             var currentPage = _httpContextAccessor.HttpContext?.Items;
-            if (currentPage is not null && currentPage.TryGetValue(logKey, out var cachedItem) && cachedItem is StripeTaxTotal cachedTaxTotal)
+            if (currentPage is not null && currentPage.TryGetValue(currentPageKey, out var cachedItem) && cachedItem is StripeTaxTotal cachedTaxTotal)
                 return ToTaxTotalResult(cachedTaxTotal);
 
             var license = await CheckLicenseAsync();
@@ -242,7 +242,7 @@ namespace MelveVo.Plugin.Tax.StripeTax
 
                 await LogMessageAsync($"Customer({taxTotalRequest.Customer.Id}) shipping address not allowed, StateProvinceId:{taxAddress.StateProvinceId}, CountryId: {taxAddress.CountryId})");
 
-                currentPage?.TryAdd(logKey, taxTotal);
+                currentPage?.TryAdd(currentPageKey, taxTotal);
 
                 return ToTaxTotalResult(taxTotal);
             }
@@ -255,7 +255,7 @@ namespace MelveVo.Plugin.Tax.StripeTax
                 await LogMessageAsync($"Customer({taxTotalRequest.Customer.Id}) retrieved 0 (zero) tax total ahead of checkout payment step, subsequent calculations will use the entered tax addresss, " +
                     $"RequiresShipping: {taxTotalContext.RequiresShipping}, ShippingMethodSelected: {taxTotalContext.ShippingMethodSelected}, PickupPointSelected: {taxTotalContext.PickupPointSelected}");
 
-                currentPage?.TryAdd(logKey, taxTotal);
+                currentPage?.TryAdd(currentPageKey, taxTotal);
 
                 return ToTaxTotalResult(taxTotal);
             }
@@ -270,36 +270,36 @@ namespace MelveVo.Plugin.Tax.StripeTax
                 requestCacheKey.CacheTime = _stripeTaxSettings.TaxTotalCacheTime;
 
             // Check if there is a cached calculation request from this customer
-            if (cacheResults && await _staticCacheManager.GetAsync<StripeTaxTotal>(requestCacheKey) is { } t)
+            if (cacheResults && await _staticCacheManager.GetAsync<StripeTaxTotal>(requestCacheKey) is { } cachedCalculation)
             {
-                await LogMessageAsync($"Customer({taxTotalRequest.Customer.Id}) retrieved cached results from the following hash: {requestHash.Substring(0, 12)}, TaxTotal: {t.TaxTotal}");
+                await LogMessageAsync($"Customer({taxTotalRequest.Customer.Id}) retrieved cached results from the following hash: {requestHash.Substring(0, 12)}, TaxTotal: {cachedCalculation.TaxTotal}");
 
-                currentPage?.TryAdd(logKey, t);
+                currentPage?.TryAdd(currentPageKey, cachedCalculation);
 
-                return ToTaxTotalResult(t);
+                return ToTaxTotalResult(cachedCalculation);
             }
 
-            StripeTaxTotal taxTotal1 = null;
+            StripeTaxTotal calculatedTaxTotal = null;
 
             if (taxCalcRequestOptions is not null)
-                (taxTotal1, error) = await _stripeTaxManager.CreateTaxTotalCalculationAsync(taxCalcRequestOptions);
+                (calculatedTaxTotal, error) = await _stripeTaxManager.CreateTaxTotalCalculationAsync(taxCalcRequestOptions);
 
-            var taxTotalResult1 = default(TaxTotalResult);
+            var taxTotalResult = default(TaxTotalResult);
 
-            if (string.IsNullOrEmpty(error) && taxTotal1 is not null)
+            if (string.IsNullOrEmpty(error) && calculatedTaxTotal is not null)
             {
-                taxTotalResult1 = ToTaxTotalResult(taxTotal1);
+                taxTotalResult = ToTaxTotalResult(calculatedTaxTotal);
 
                 if (cacheResults)
-                    await _staticCacheManager.SetAsync(requestCacheKey, taxTotal1);
+                    await _staticCacheManager.SetAsync(requestCacheKey, calculatedTaxTotal);
 
-                currentPage?.TryAdd(logKey, taxTotal1);
+                currentPage?.TryAdd(currentPageKey, calculatedTaxTotal);
             }
             else
             {
-                taxTotal1 = null;
-                taxTotalResult1 = new TaxTotalResult();
-                taxTotalResult1.Errors.Add(error ?? "Missing calculation request");
+                calculatedTaxTotal = null;
+                taxTotalResult = new TaxTotalResult();
+                taxTotalResult.Errors.Add(error ?? "Missing calculation request");
             }
 
             if (_stripeTaxSettings.showDebugInfo)
@@ -308,18 +308,18 @@ namespace MelveVo.Plugin.Tax.StripeTax
 
                 msg.AppendLine($"Customer({taxTotalRequest.Customer.Id}) retrieved new results for StoreId({taxTotalRequest.StoreId}), UsePaymentMethodAdditionalFee({taxTotalRequest.UsePaymentMethodAdditionalFee}), RequestHash:{(requestHash.Length >= 12 ? requestHash.Substring(0, 12) : requestHash)}");
                 msg.AppendLine($"Taxing shipping to address: {taxAddress.Address1}, {taxAddress.City}, {taxAddress.ZipPostalCode}, StateProvinceId:{taxAddress.StateProvinceId}, CountryId: {taxAddress.CountryId}");
-                msg.AppendLine($"The following CalculationId was created via admin console: {taxTotal1?.CalculationId}, TotalTax: {taxTotalResult1.TaxTotal}");
+                msg.AppendLine($"The following CalculationId was created via admin console: {calculatedTaxTotal?.CalculationId}, TotalTax: {taxTotalResult.TaxTotal}");
 
-                foreach (var rate in taxTotalResult1.TaxRates)
+                foreach (var rate in taxTotalResult.TaxRates)
                     msg.AppendLine($"TaxRate: {rate.Key} - Tax: {rate.Value}");
 
-                foreach (var e in taxTotalResult1.Errors)
+                foreach (var e in taxTotalResult.Errors)
                     msg.AppendLine($"Errors occured during request: {e}");
 
                 await LogMessageAsync(msg.ToString());
             }
 
-            return taxTotalResult1;
+            return taxTotalResult;
         }
 
         /// <summary>
