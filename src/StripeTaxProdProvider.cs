@@ -408,7 +408,7 @@ namespace MelveVo.Plugin.Tax.StripeTax
                 DenyStateProvinceCodes = string.Empty,
                 SerialNumber = string.Empty,
                 showDebugInfo = false,
-                Version = 100
+                Version = PluginLog.ReleaseVersion
             });
 
             //locales
@@ -441,9 +441,9 @@ namespace MelveVo.Plugin.Tax.StripeTax
         {
             var stripeTaxSettings = await _settingService.LoadSettingAsync<StripeTaxProSettings>();
 
-            if (stripeTaxSettings.Version < 100)
+            if (stripeTaxSettings.Version < PluginLog.ReleaseVersion)
             {
-                stripeTaxSettings.Version = 100;
+                stripeTaxSettings.Version = PluginLog.ReleaseVersion;
                 await _settingService.SaveSettingAsync(stripeTaxSettings);
             }
 
