@@ -1,3 +1,4 @@
+using MelveVo.Plugin.Tax.StripeTax.Logger;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Events;
@@ -23,7 +24,7 @@ namespace MelveVo.Plugin.Tax.StripeTax.Services
         protected readonly StripeTaxProSettings _stripeTaxSettings;
         protected readonly ICustomerService _customerService;
         protected readonly ITaxPluginManager _taxPluginManager;
-        protected readonly MelveVo.Plugin.Tax.StripeTax.Logger.ZENDATRALogger _zendatraLogger;
+        protected readonly ZENDATRALogger _zendatraLogger;
 
         protected readonly TestDataPlugin _vsn;
 
@@ -35,7 +36,7 @@ namespace MelveVo.Plugin.Tax.StripeTax.Services
             StripeTaxProSettings stripeTaxSettings,
             ICustomerService customerService,
             ITaxPluginManager taxPluginManager,
-            MelveVo.Plugin.Tax.StripeTax.Logger.ZENDATRALogger zendatraLogger,
+            ZENDATRALogger zendatraLogger,
             TestDataPlugin vsn)
         {
             _stripeTaxManager = stripeTaxManager;
@@ -116,7 +117,7 @@ namespace MelveVo.Plugin.Tax.StripeTax.Services
             if (!await _taxPluginManager.IsPluginActiveAsync(StripeTaxProDefaults.SystemName))
                 return;
 
-            (Transaction reversalTransaction, string error) = await _stripeTaxManager.ReverseOrderTaxTransactionAsync(eventMessage.Order, eventMessage.Amount, "Refund");
+            (Transaction reversalTransaction, string error) = await _stripeTaxManager.ReverseOrderTaxTransactionAsync(eventMessage.Order, eventMessage.Amount, StripeTaxProDefaults.ReasonRefund);
             await LogMessageAsync($"Creating a transaction reversal for OrderID:{eventMessage.Order.Id} Amount:{eventMessage.Amount} Stripe Tx Reversal:[{reversalTransaction?.Id}] {error}");
         }
 
@@ -132,7 +133,7 @@ namespace MelveVo.Plugin.Tax.StripeTax.Services
             // Reverse the tax transaction on a void for the full order
             if (!await _taxPluginManager.IsPluginActiveAsync(StripeTaxProDefaults.SystemName))
                 return;
-            await ReverseAsync(eventMessage.Order, "Void");
+            await ReverseAsync(eventMessage.Order, StripeTaxProDefaults.ReasonVoid);
         }
 
         /// <summary>
@@ -150,7 +151,7 @@ namespace MelveVo.Plugin.Tax.StripeTax.Services
             if (!await _taxPluginManager.IsPluginActiveAsync(StripeTaxProDefaults.SystemName))
                 return;
 
-            await ReverseAsync(eventMessage.Order, "Customer cancelled");
+            await ReverseAsync(eventMessage.Order, StripeTaxProDefaults.ReasonOrderCancelled);
         }
 
         /// <summary>
@@ -165,7 +166,7 @@ namespace MelveVo.Plugin.Tax.StripeTax.Services
             if (!await _taxPluginManager.IsPluginActiveAsync(StripeTaxProDefaults.SystemName))
                 return;
 
-            await ReverseAsync(eventMessage.Entity, "Deleted order");
+            await ReverseAsync(eventMessage.Entity, StripeTaxProDefaults.ReasonOrderDeleted);
         }
 
         #endregion

@@ -12,7 +12,7 @@ namespace MelveVo.Plugin.Tax.StripeTax.Validators
         {
             RuleFor(x => x.SecretKey)
                 .Must(key => string.IsNullOrWhiteSpace(key) || (
-                    key.Trim().StartsWith("sk_test", StringComparison.OrdinalIgnoreCase) ||
+                    key.Trim().StartsWith(StripeTaxProDefaults.SecretTestPrefix, StringComparison.OrdinalIgnoreCase) ||
                     key.Trim().StartsWith("sk_live", StringComparison.OrdinalIgnoreCase)))
                 .WithMessageAwait(localizationService.GetResourceAsync("Plugins.Tax.StripeTax.Fields.SecretKey.Validation"));
 
