@@ -195,11 +195,11 @@ public class StripeTaxManager
 
             //error report to merchant
             if (!logErrors)
-                return (result: default, error: errorMessage);
+                return (Result: default, Error: errorMessage);
 
             await _logger.ErrorAsync($"{StripeTaxProDefaults.SystemName} - {errorMessage}", exception, await _workContext.GetCurrentCustomerAsync());
 
-            return (result: default, error: errorMessage);
+            return (Result: default, Error: errorMessage);
         }
     }
 
