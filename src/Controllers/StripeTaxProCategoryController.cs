@@ -57,7 +57,7 @@ public class StripeTaxProCategoryController : TaxController
 
     #endregion
 
-    #region Methods
+    #region Utilities
 
     protected async Task<string?> ValidateTaxCodeAsync(string? taxCode, IList<StripeTaxCodeInfo>? taxCodes)
     {
@@ -102,13 +102,13 @@ public class StripeTaxProCategoryController : TaxController
         {
             var defaultItemText = await _localizationService.GetResourceAsync("Common.Select");
             model.AvailableTaxCodes.Add(new SelectListItem { Text = defaultItemText, Value = string.Empty });
-            foreach (var product in taxCodes)
+            foreach (var taxCode in taxCodes)
             {
                 //product tax code
                 model.AvailableTaxCodes.Add(new SelectListItem
                 {
-                    Text = $"{product.Name} ({product.Id})",
-                    Value = product.Id
+                    Text = $"{taxCode.Name} ({taxCode.Id})",
+                    Value = taxCode.Id
                 });
             }
         }

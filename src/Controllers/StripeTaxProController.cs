@@ -365,13 +365,13 @@ public class StripeTaxProController : BaseAdminController
         else
         {
             var missingFields = settings.StatusDetails?.Pending?.MissingFields ?? new List<string>();
-            var location = string.Join(", ", missingFields);
+            var missingFieldList = string.Join(", ", missingFields);
             var setupResourceText = await _localizationService
                 .GetResourceAsync("Plugins.Tax.StripeTax.Notifications.SetupIncomplete");
             _notificationService.WarningNotification(string.Format(
                 setupResourceText,
                 settings.Status,
-                location));
+                missingFieldList));
         }
 
         return await ConfigureViewAsync(model.TestAddress);
