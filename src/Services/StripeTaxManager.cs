@@ -40,7 +40,7 @@ public class StripeTaxManager
     #region Fields
 
     protected readonly StripeTaxProSettings _stripeTaxSettings;
-    protected readonly Nop.Core.Domain.Directory.CurrencySettings _currencySettings;
+    protected readonly CurrencySettings _currencySettings;
     protected readonly ZENDATRALogger _zendatraLogger;
     protected readonly IAddressService _addressService;
     protected readonly IAttributeParser<CheckoutAttribute, CheckoutAttributeValue> _checkoutAttributeParser;
@@ -54,7 +54,7 @@ public class StripeTaxManager
     protected readonly IOrderTotalCalculationService _orderTotalCalculationService;
     protected readonly IPaymentService _paymentService;
     protected readonly IProductService _productService;
-    protected readonly IRepository<Nop.Core.Domain.Common.GenericAttribute> _genericAttributeRepository;
+    protected readonly IRepository<GenericAttribute> _genericAttributeRepository;
     protected readonly IShoppingCartService _shoppingCartService;
     protected readonly IStateProvinceService _stateProvinceService;
     protected readonly IStaticCacheManager _staticCacheManager;
@@ -71,7 +71,7 @@ public class StripeTaxManager
     #region Ctor
 
     public StripeTaxManager(StripeTaxProSettings stripeTaxSettings,
-        Nop.Core.Domain.Directory.CurrencySettings currencySettings,
+        CurrencySettings currencySettings,
         ZENDATRALogger zendatraLogger,
         IAddressService addressService,
         IAttributeParser<CheckoutAttribute, CheckoutAttributeValue> checkoutAttributeParser,
@@ -85,7 +85,7 @@ public class StripeTaxManager
         IOrderTotalCalculationService orderTotalCalculationService,
         IPaymentService paymentService,
         IProductService productService,
-        IRepository<Nop.Core.Domain.Common.GenericAttribute> genericAttributeRepository,
+        IRepository<GenericAttribute> genericAttributeRepository,
         IShoppingCartService shoppingCartService,
         IStateProvinceService stateProvinceService,
         IStaticCacheManager staticCacheManager,
