@@ -26,6 +26,7 @@ using Stripe;
 using Stripe.Tax;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -405,7 +406,7 @@ public class StripeTaxProController : BaseAdminController
 
             var result = new StringBuilder();
             result.AppendLine($"Tax calculation: {calculation.Id}");
-            result.AppendLine($"Subtotal: {subTotal.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)} {currency}, Tax total: {taxAmount.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)} {currency}, Effective tax rate: {taxRate.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture)}%");
+            result.AppendLine($"Subtotal: {subTotal.ToString("0.##", CultureInfo.InvariantCulture)} {currency}, Tax total: {taxAmount.ToString("0.##", CultureInfo.InvariantCulture)} {currency}, Effective tax rate: {taxRate.ToString("0.####", CultureInfo.InvariantCulture)}%");
 
             var lineBreakdown = calculation.LineItems?.Data?.FirstOrDefault()?.TaxBreakdown;
             if (lineBreakdown?.Any() == true)
@@ -413,7 +414,7 @@ public class StripeTaxProController : BaseAdminController
                 foreach (var breakdown in lineBreakdown)
                 {
                     var amount = StripeTaxManager.FromMinorUnits(breakdown.Amount, currency);
-                    result.AppendLine($"- {breakdown.Jurisdiction?.DisplayName} [{breakdown.Jurisdiction?.Level}]: {breakdown.TaxRateDetails?.DisplayName} ({breakdown.TaxRateDetails?.TaxType}, {breakdown.TaxRateDetails?.PercentageDecimal}%), {amount.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)} {currency}, {breakdown.TaxabilityReason}");
+                    result.AppendLine($"- {breakdown.Jurisdiction?.DisplayName} [{breakdown.Jurisdiction?.Level}]: {breakdown.TaxRateDetails?.DisplayName} ({breakdown.TaxRateDetails?.TaxType}, {breakdown.TaxRateDetails?.PercentageDecimal}%), {amount.ToString("0.##", CultureInfo.InvariantCulture)} {currency}, {breakdown.TaxabilityReason}");
                 }
             }
             else
@@ -421,7 +422,7 @@ public class StripeTaxProController : BaseAdminController
                 foreach (var breakdown in calculation.TaxBreakdown ?? new List<CalculationTaxBreakdown>())
                 {
                     var amount = StripeTaxManager.FromMinorUnits(breakdown.Amount, currency);
-                    result.AppendLine($"{breakdown.TaxRateDetails?.Country}, {breakdown.TaxRateDetails?.State}, {breakdown.TaxRateDetails?.TaxType}, {breakdown.TaxRateDetails?.PercentageDecimal}%, {amount.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)} {currency}, {breakdown.TaxabilityReason}");
+                    result.AppendLine($"{breakdown.TaxRateDetails?.Country}, {breakdown.TaxRateDetails?.State}, {breakdown.TaxRateDetails?.TaxType}, {breakdown.TaxRateDetails?.PercentageDecimal}%, {amount.ToString("0.##", CultureInfo.InvariantCulture)} {currency}, {breakdown.TaxabilityReason}");
                 }
             }
 
